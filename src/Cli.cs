@@ -168,11 +168,11 @@ namespace ChromeTranslateHosts
         static void Shot(string[] args)
         {
             string png = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "shot.png");
-            // Defaults are shot.png in the temp folder and a 9-second wait. A non-numeric seconds
-            // value throws, and the catch below records it.
-            int sec = args.Length > 2 ? int.Parse(args[2]) : 9;
             try
             {
+                // Defaults are shot.png in the temp folder and a 9-second wait. A non-numeric seconds
+                // value throws, and the catch below records it.
+                int sec = args.Length > 2 ? int.Parse(args[2]) : 9;
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // Shows the form without Application.Run. The loop below pumps messages with

@@ -229,9 +229,9 @@ namespace ChromeTranslateHosts
             // next path, and it returns after the first start that succeeds.
             foreach (var p in paths)
                 if (System.IO.File.Exists(p)) { try { System.Diagnostics.Process.Start(p); } catch { continue; } return; }
-            // If neither path worked, it tries starting the program by bare name and ignores any
-            // error from that.
-            try { System.Diagnostics.Process.Start("chrome.exe"); } catch { }
+            // If neither path worked, it tries starting the program by bare name and returns if that
+            // start succeeds; an error from it only leads to the message below.
+            try { System.Diagnostics.Process.Start("chrome.exe"); return; } catch { }
             MessageBox.Show("没找到 Chrome，请手动打开。", "提示");
         }
 
