@@ -13,7 +13,7 @@ namespace ChromeTranslateHosts.Tests
 {
     public abstract class HostsCopy : IDisposable
     {
-        protected readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cth_" + Guid.NewGuid().ToString("N"))).FullName;
+        protected readonly string Dir;
         readonly string savedOverride = Cfg.HostsPathOverride;
         readonly string[] savedNodes = Cfg.Nodes;
 
@@ -22,6 +22,7 @@ namespace ChromeTranslateHosts.Tests
             // 候选节点必须来自 stubs/run 设的 CTH_NODES，测试不能去探测内置的 Google 地址。
             if (Environment.GetEnvironmentVariable("CTH_NODES") == null)
                 throw new InvalidOperationException("请在 stubs/run 下运行测试。");
+            Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cth_" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
         /// <summary>Writes a hosts copy with these lines and points Cfg at it.</summary>
