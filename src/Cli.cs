@@ -95,12 +95,12 @@ namespace ChromeTranslateHosts
         // 把每一步的文件内容和检查结果写进日志。
         static void DryRun(string[] args)
         {
-            string target = args[1];
             string log = args.Length > 2 ? args[2] : Path.Combine(Path.GetTempPath(), "cth_dryrun.txt");
             var lines = new List<string>();
             Action<string> l = s => { lines.Add(s); try { Console.WriteLine(s); } catch { } };
             try
             {
+                string target = args[1];
                 // Setting the override before any HostsFile call aims every following step at the
                 // copy instead of the system hosts file.
                 Cfg.HostsPathOverride = target;

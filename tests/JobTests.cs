@@ -24,6 +24,13 @@ namespace ChromeTranslateHosts.Tests
             Assert.Contains("二次写入后备用行数=0", text);
             Assert.Contains("还原后 BlockExists=False", text);
             Assert.Equal(new[] { "127.0.0.1 localhost", "# 用户自己的行" }, File.ReadAllLines(copy));
+
+            // Without a target the error goes to the default log with exit code 2.
+            string fallback = Path.Combine(Path.GetTempPath(), "cth_dryrun.txt");
+            Cli.Run(new[] { "--dryrun" });
+            Assert.Equal(2, Environment.ExitCode);
+            Assert.Contains("异常", File.ReadAllText(fallback));
+            File.Delete(fallback);
         }
 
         [Fact]

@@ -60,6 +60,30 @@ namespace ChromeTranslateHosts.Tests
         }
 
         [Fact]
+        public void OpenChromeStartsTheBrowserWithoutTheNotFoundBox()
+        {
+            Hosts("127.0.0.1 localhost");
+            using (var f = new MainForm())
+            using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+            {
+                f.Show();
+                Application.DoEvents();
+                // A box left open would block the click, so the timer closes it and notes its text.
+                string box = null;
+                timer.Tick += (s, e) =>
+                {
+                    var other = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o != f);
+                    if (other != null) { box = other.Text; other.Close(); }
+                };
+                timer.Start();
+                f.Controls.OfType<Button>().Single(b => b.Text == "打开 Chrome").PerformClick();
+                var end = DateTime.Now.AddSeconds(1);
+                while (DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(50); }
+                Assert.Null(box);
+            }
+        }
+
+        [Fact]
         public void ShotSavesAPictureOfTheWindow()
         {
             Hosts("127.0.0.1 localhost");
