@@ -70,7 +70,6 @@ namespace ChromeTranslateHosts
             if (e is AuthenticationException) return "证书无效";
             var se = e as SocketException;
             if (se != null && se.SocketErrorCode == SocketError.ConnectionRefused) return "连接被拒绝";
-            if (se != null && se.SocketErrorCode == SocketError.TimedOut) return "超时";
             return "连接失败：" + e.Message;
         }
     }
