@@ -16,7 +16,7 @@ using System.Windows.Forms;
 
 namespace ChromeTranslateHosts
 {
-    // [功能] 用于验证/调试的无界面入口（不影响双击启动的图形界面）。
+    // 用于验证/调试的无界面入口（不影响双击启动的图形界面）。
     internal static class Cli
     {
         /// <summary>
@@ -61,7 +61,7 @@ namespace ChromeTranslateHosts
             try { File.WriteAllLines(file, lines.ToArray(), new System.Text.UTF8Encoding(true)); } catch { }
         }
 
-        // [功能] 真实跑一遍核心流程，把每一步写进日志文件。
+        // 真实跑一遍核心流程，把每一步写进日志文件。
         static void SelfTest(string[] args)
         {
             // With no path argument, the log goes to cth_selftest.txt in the temp folder.
@@ -164,7 +164,7 @@ namespace ChromeTranslateHosts
             WriteLog(log, lines);
         }
 
-        // [功能] 截图自检界面。
+        // 截图自检界面。
         static void Shot(string[] args)
         {
             string png = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "shot.png");

@@ -45,7 +45,7 @@ namespace ChromeTranslateHosts
                 }
             }
 
-            // [功能] 并发测速所有候选节点，每个节点一个线程。
+            // 并发测速所有候选节点，每个节点一个线程。
             string[] nodes = Cfg.Nodes;
             status("正在测速 " + nodes.Length + " 个候选节点…");
             var results = new ProbeResult[nodes.Length];

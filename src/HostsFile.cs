@@ -21,7 +21,7 @@ namespace ChromeTranslateHosts
             return File.ReadAllLines(Cfg.HostsPath);
         }
 
-        // [功能] 写入映射块：先备份，去掉旧块，再在末尾追加新块。
+        // 写入映射块：先备份，去掉旧块，再在末尾追加新块。
         public static void Apply(string ip, IEnumerable<string> backups)
         {
             var lines = WithoutBlock(BackupAndRead());
@@ -56,7 +56,7 @@ namespace ChromeTranslateHosts
             return false;
         }
 
-        // [功能] 还原：先备份，再删掉映射块，其余行保持原样。
+        // 还原：先备份，再删掉映射块，其余行保持原样。
         public static void Restore()
         {
             File.WriteAllLines(Cfg.HostsPath, WithoutBlock(BackupAndRead()).ToArray());

@@ -28,7 +28,7 @@ namespace ChromeTranslateHosts
 
     internal static class NetProbe
     {
-        // [功能] 用指定域名在指定 IP 上真实请求一次翻译接口。
+        // 用指定域名在指定 IP 上真实请求一次翻译接口。
         public static ProbeResult Translate(string domain, string ip, int timeoutMs)
         {
             var r = new ProbeResult();
